@@ -37,6 +37,7 @@ namespace Update
 		private async void OnLoaded(object e, RoutedEventArgs _)
 		{
 			this.Command = CommandLine.Parse();
+			this.isCheckMode = this.Command.CheckMode;
 			if (this.Command.ShowVersion)
 			{
 				Exit(Version);
