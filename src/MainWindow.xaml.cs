@@ -82,7 +82,7 @@ namespace Update
 							byte[] buf = null;
 							try
 							{
-								var res = http.PostAsync(c.Url, null).Result;
+								var res = http.PostAsync(c.Url, null).GetAwaiter().GetResult();
 								status = res.StatusCode;
 								res.EnsureSuccessStatusCode();
 
@@ -262,6 +262,7 @@ namespace Update
 
 							this.Close();
 						});
+					Exit(-1);
 				}
 				var str = await res.Content.ReadAsStringAsync();
 
