@@ -3,18 +3,13 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using Console = System.Console;
-using Environment = System.Environment;
-using HttpStatusCode = System.Net.HttpStatusCode;
-using ProcessStartInfo = System.Diagnostics.ProcessStartInfo;
-using RoutedEventArgs = System.Windows.RoutedEventArgs;
-using SearchOption = System.IO.SearchOption;
 
 namespace Update
 {
@@ -168,7 +163,7 @@ namespace Update
 			{
 				var sb = new StringBuilder();
 				sb.AppendLine("変更するファイル:");
-				sb.Append(ret.Count == 0 ? System.Environment.NewLine + "なし" : "");
+				sb.Append(ret.Count == 0 ? Environment.NewLine + "なし" : "");
 				foreach (var r in ret)
 				{
 					sb.AppendLine("\t" + (r.Url == "" ? "削除     " : "追加/更新") + ": " + r.Path);
@@ -369,7 +364,7 @@ namespace Update
 			}
 
 			Console.SetOut(
-				new StreamWriter(Console.OpenStandardOutput(), System.Text.Encoding.GetEncoding("shift_jis"))
+				new StreamWriter(Console.OpenStandardOutput(), Encoding.GetEncoding("shift_jis"))
 				{
 					AutoFlush = true,
 				});
