@@ -29,7 +29,7 @@ namespace Update
 			this.Loaded += this.OnLoaded;
 		}
 
-		private async void OnLoaded(object e, RoutedEventArgs _)
+		private async void OnLoaded(object sender, RoutedEventArgs e)
 		{
 			this.Command = CommandLine.Parse();
 			this.isCheckMode = this.Command.CheckMode;
