@@ -225,7 +225,6 @@ namespace Update
 		{
 			using (var http = new HttpClient())
 			{
-				await Task.Run(() => 10);
 				HttpResponseMessage res = null;
 				var status = HttpStatusCode.OK;
 				try
@@ -360,7 +359,7 @@ namespace Update
 				if (!Win32API.AllocConsole())
 				{
 					return false;
-				};
+				}
 			}
 
 			Console.SetOut(
